@@ -111,6 +111,7 @@ public sealed class Worker : BackgroundService
                             lock (itemsInCache)
                             {
                                 uploadItemsCount++;
+                                itemsInCache.RemoveAll(x => x.Path == willAddItem.Path);
                                 itemsInCache.Add(willAddItem);
                                 SaveItemsInCache(itemsInCache, config);
                             };
@@ -198,6 +199,7 @@ public sealed class Worker : BackgroundService
 
             Console.WriteLine("Ayarlar Bulunamadı Yeni Ayar Dosyası Oluşturuluyor...");
 
+            File.WriteAllText(filePath, JsonConvert.SerializeObject(new Config(), Formatting.Indented));
             return new Config();
         }
         catch (Exception e)
