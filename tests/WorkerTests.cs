@@ -68,8 +68,9 @@ public class WorkerTests : IClassFixture<S3StandIn>
         File.WriteAllText(Path.Combine(_folder, "c.txt"), "not an image");
 
         await Cycle();
-        Assert.Equal(new[] { _bucketFolder + "a.jpg", _bucketFolder + "b.jpg" }, _s3.Keys(_bucketFolder).Order());
-        Assert.All(_s3.Keys(_bucketFolder), key => Assert.Equal(new byte[] { 0xFF, 0xD8 }, _s3.Get(key)[..2]));
+        var keys = _s3.Keys(_bucketFolder);
+        Assert.Equal(new[] { _bucketFolder + "a.jpg", _bucketFolder + "b.jpg" }, keys.Order());
+        Assert.All(keys, key => Assert.Equal(new byte[] { 0xFF, 0xD8 }, _s3.Get(key)[..2]));
         Assert.Equal(new[] { jpg, png }, Cache().Select(x => x.Path).Order());
 
         _s3.Clear(_bucketFolder);
