@@ -13,6 +13,7 @@ namespace CdnUploaderWorker;
 public sealed class Worker : BackgroundService
 {
     private readonly ILogger<Worker> _logger;
+    private readonly object _logLock = new();
 
     public Worker(ILogger<Worker> logger)
     {
@@ -92,13 +93,14 @@ public sealed class Worker : BackgroundService
                 {
                     try
                     {
-                        using var image = new MagickImage(Path.Combine(config.FolderPath, willAddItem.Path));
+                        var relativePath = Path.GetRelativePath(config.FolderPath, willAddItem.Path);
+                        using var image = new MagickImage(Path.Combine(config.FolderPath, relativePath));
                         image.Format = MagickFormat.Jpg;
                         using var stream = new MemoryStream();
                         image.Write(stream);
                         stream.Position = 0;
 
-                        var filenameWithoutExtension = Path.GetFileNameWithoutExtension(willAddItem.Path) + ".jpg";
+                        var filenameWithoutExtension = Path.ChangeExtension(relativePath, null).Replace(Path.DirectorySeparatorChar, '/') + ".jpg";
 
                         var uploadResult = await s3Client.PutObjectAsync(new PutObjectRequest
                         {
@@ -244,6 +246,7 @@ public sealed class Worker : BackgroundService
         }
 
         var txtPath = Path.Combine(AppContext.BaseDirectory, "logs.txt");
+        lock (_logLock)
         using (StreamWriter sw = new StreamWriter(txtPath, true))
         {
             string logMessage = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{logLevel}] {message}";

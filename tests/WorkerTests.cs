@@ -50,7 +50,7 @@ public class WorkerTests : IClassFixture<S3StandIn>
 
     private string Image(string name)
     {
-        var path = Path.Combine(_folder, name);
+        var path = Path.Combine(_config.FolderPath, name);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var image = new MagickImage(MagickColors.Red, 8, 8);
         image.Write(path);
@@ -65,24 +65,25 @@ public class WorkerTests : IClassFixture<S3StandIn>
     {
         var png = Image("sub/a.png");
         var jpg = Image("b.jpg");
+        var samePng = Image("a.png");
         File.WriteAllText(Path.Combine(_folder, "c.txt"), "not an image");
 
         await Cycle();
         var keys = _s3.Keys(_bucketFolder);
-        Assert.Equal(new[] { _bucketFolder + "a.jpg", _bucketFolder + "b.jpg" }, keys.Order());
+        Assert.Equal(new[] { _bucketFolder + "a.jpg", _bucketFolder + "b.jpg", _bucketFolder + "sub/a.jpg" }, keys.Order());
         Assert.All(keys, key => Assert.Equal(new byte[] { 0xFF, 0xD8 }, _s3.Get(key)[..2]));
-        Assert.Equal(new[] { jpg, png }, Cache().Select(x => x.Path).Order());
+        Assert.Equal(new[] { samePng, jpg, png }, Cache().Select(x => x.Path).Order());
 
         _s3.Clear(_bucketFolder);
         File.SetLastWriteTime(png, DateTime.Now.AddMinutes(1));
         await Cycle();
-        Assert.Equal(new[] { _bucketFolder + "a.jpg" }, _s3.Keys(_bucketFolder));
+        Assert.Equal(new[] { _bucketFolder + "sub/a.jpg" }, _s3.Keys(_bucketFolder));
 
         _s3.Clear(_bucketFolder);
         await Cycle();
         Assert.Empty(_s3.Keys(_bucketFolder));
         var cache = Cache();
-        Assert.Equal(2, cache.Count);
+        Assert.Equal(3, cache.Count);
         Assert.Equal(new DateTimeOffset(File.GetLastWriteTime(png)).ToUnixTimeMilliseconds(), cache.Single(x => x.Path == png).Date);
     }
 
@@ -104,13 +105,16 @@ public class WorkerTests : IClassFixture<S3StandIn>
     [Fact]
     public async Task UnreadableImageIsLoggedAndTheOthersUploaded()
     {
+        _config.FolderPath = Directory.CreateDirectory(_bucketFolder.TrimEnd('/')).Name;
+        File.WriteAllText(ConfigPath, JsonConvert.SerializeObject(_config));
         Image("good.png");
-        var bad = Path.Combine(_folder, "bad.jpg");
-        File.WriteAllText(bad, "not an image");
+        for (var i = 0; i < 20; i++)
+            File.WriteAllText(Path.Combine(_config.FolderPath, $"bad{i}.jpg"), "not an image");
 
         var logs = await Cycle();
         Assert.Equal(new[] { _bucketFolder + "good.jpg" }, _s3.Keys(_bucketFolder));
-        Assert.Contains($"InsufficientImageDataInFile `{bad}'", logs);
-        Assert.Contains("1 resim yüklenemedi", logs);
+        for (var i = 0; i < 20; i++)
+            Assert.Contains($"InsufficientImageDataInFile `{Path.Combine(_config.FolderPath, $"bad{i}.jpg")}'", logs);
+        Assert.Contains("20 resim yüklenemedi", logs);
     }
 }
