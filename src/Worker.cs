@@ -45,9 +45,6 @@ public sealed class Worker : BackgroundService
                 }
 
 
-                var serviceURL = config.ApiKey;
-                var userKeyId = config.ApiSecret;
-
                 var clientConfig = new AmazonS3Config
                 {
                     UseHttp = true,
@@ -56,7 +53,7 @@ public sealed class Worker : BackgroundService
                     AuthenticationRegion = "s3-fr1"
                 };
 
-                var s3Client = new AmazonS3Client(serviceURL, userKeyId, clientConfig);
+                var s3Client = new AmazonS3Client(config.ApiKey, config.ApiSecret, clientConfig);
 
                 Log(LogLevel.Information, "Dosyalar kontrol ediliyor...");
                 var itemsInCache = GetItemsInCache(config);
