@@ -72,9 +72,9 @@ public sealed class Worker : BackgroundService
                     var itemInDirectory = itemsInDirectory[i];
                     var dateUnixMilliseconds = new DateTimeOffset(File.GetLastWriteTime(itemInDirectory)).ToUnixTimeMilliseconds();
 
-                    var itemInCacheFind = itemsInCache.FirstOrDefault(x => x.Path == itemInDirectory);
+                    var itemInCache = itemsInCache.FirstOrDefault(x => x.Path == itemInDirectory);
 
-                    if (itemInCacheFind is null || dateUnixMilliseconds > itemInCacheFind.Date)
+                    if (itemInCache is null || dateUnixMilliseconds > itemInCache.Date)
                     {
                         willAddItems.Add(new FileData
                         {
@@ -86,7 +86,7 @@ public sealed class Worker : BackgroundService
 
                 var uploadItemsCount = 0;
 
-                await Parallel.ForEachAsync(willAddItems, async (willAddItem, cancelo) =>
+                await Parallel.ForEachAsync(willAddItems, async (willAddItem, cancellationToken) =>
                 {
                     try
                     {
@@ -97,12 +97,12 @@ public sealed class Worker : BackgroundService
                         image.Write(stream);
                         stream.Position = 0;
 
-                        var filenameWithoutExtension = Path.ChangeExtension(relativePath, null).Replace(Path.DirectorySeparatorChar, '/') + ".jpg";
+                        var jpgPath = Path.ChangeExtension(relativePath, null).Replace(Path.DirectorySeparatorChar, '/') + ".jpg";
 
                         var uploadResult = await s3Client.PutObjectAsync(new PutObjectRequest
                         {
                             BucketName = config.BucketName,
-                            Key = config.BucketFolder + filenameWithoutExtension,
+                            Key = config.BucketFolder + jpgPath,
                             InputStream = stream,
                         });
                         if (uploadResult.HttpStatusCode == HttpStatusCode.OK)
