@@ -113,7 +113,7 @@ public sealed class Worker : BackgroundService
                                 itemsInCache.RemoveAll(x => x.Path == willAddItem.Path);
                                 itemsInCache.Add(willAddItem);
                                 SaveItemsInCache(itemsInCache, config);
-                            };
+                            }
                         }
 
                     }
