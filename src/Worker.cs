@@ -90,14 +90,13 @@ public sealed class Worker : BackgroundService
                 {
                     try
                     {
-                        var relativePath = Path.GetRelativePath(config.FolderPath, willAddItem.Path);
-                        using var image = new MagickImage(Path.Combine(config.FolderPath, relativePath));
+                        using var image = new MagickImage(willAddItem.Path);
                         image.Format = MagickFormat.Jpg;
                         using var stream = new MemoryStream();
                         image.Write(stream);
                         stream.Position = 0;
 
-                        var jpgPath = Path.ChangeExtension(relativePath, null).Replace(Path.DirectorySeparatorChar, '/') + ".jpg";
+                        var jpgPath = Path.ChangeExtension(Path.GetRelativePath(config.FolderPath, willAddItem.Path), ".jpg").Replace(Path.DirectorySeparatorChar, '/');
 
                         var uploadResult = await s3Client.PutObjectAsync(new PutObjectRequest
                         {
